@@ -10,6 +10,8 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 
+[assembly: WebResource("SolnoVik.avatar.gif", "image/gif")]
+
 /** 
  * SharePoint 2013 - 2019 Web Part to Display User Profiles 
  */
@@ -245,7 +247,7 @@ namespace SolnoVik
         /**
          * create web part property editors
          */
-        public override EditorPartCollection CreateEditorParts()
+        public virtual EditorPartCollection CreateEditorParts()
         {
             ArrayList editors = new ArrayList();
             MyEditor myeditor = new MyEditor();
