@@ -341,6 +341,7 @@ namespace SolnoVik
                 return;
             }
 
+            UserSpotlightInstanceCounter++;
             bool trace = false;
             if (System.Web.HttpContext.Current.Request.QueryString["aetrace"] != null)
             {
