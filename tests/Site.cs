@@ -37,7 +37,7 @@ namespace SolnoVik.Tests
                 "<%@ Page Language='C#' %>\n<%@ Register TagPrefix='SP' Namespace='Microsoft.SharePoint.WebPartPages' Assembly='Stubs' %>\n" +
                 "<%@ Register TagPrefix='SV' Namespace='SolnoVik' Assembly='SolnoVik' %>\n<SP:WebPartZone runat='server' ID='Zone'>\n" +
                 "<SP:QueryStringFieldProvider runat='server' ID='Provider' Parameter='profile'/>" +
-                string.Concat(spotlights.Select((s, i) => "<SV:MiroDex runat='server' Title='Spotlight On' ID='" + name + (i + 1) + "' " + s + "/>\n")) +
+                string.Concat(spotlights.Select((s, i) => "<SV:MiroDex runat='server' ID='" + name + (i + 1) + "' " + s + "/>\n")) +
                 "</SP:WebPartZone>");
             return name + ".aspx";
         }
@@ -52,7 +52,8 @@ namespace SolnoVik.Tests
         {
             int start = html.IndexOf('>', html.IndexOf("<div id=\"" + id + "\"")) + 1;
             int end = html.IndexOf("<div id=", start);
-            return html.Substring(start, (end < 0 ? html.Length : end) - start).Replace("</div>", "");
+            string part = html.Substring(start, (end < 0 ? html.Length : end) - start);
+            return part.Substring(0, part.LastIndexOf("</div>"));
         }
     }
 }
