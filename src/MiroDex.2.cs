@@ -858,8 +858,12 @@ namespace SolnoVik
 
                         if (user[p.Name].Value != null)
                         {
-                            // load field contents
-                            field = user[p.Name].Value.ToString();
+                            // load field contents as text for the page (About Me: the text of its HTML)
+                            field = HttpUtility.HtmlEncode(user[p.Name].Value.ToString());
+                            if (p.Name == "AboutMe")
+                            {
+                                field = HttpUtility.HtmlEncode(HttpUtility.HtmlDecode(Regex.Replace(user[p.Name].Value.ToString(), "<[^>]*>", String.Empty)));
+                            }
 
                             if (trace)
                             {
@@ -892,7 +896,7 @@ namespace SolnoVik
                                     if (!String.IsNullOrEmpty(multiFormat))
                                     {
                                         field = field + "<span class=AESpotlightTag style='" +
-                                                multiFormat + "'>" + o + "</span>";
+                                                multiFormat + "'>" + HttpUtility.HtmlEncode(o) + "</span>";
                                     }
                                     else
                                     {
@@ -901,7 +905,7 @@ namespace SolnoVik
                                             // 20160429 switch to comma
                                             field += ", ";
                                         }
-                                        field += o;
+                                        field += HttpUtility.HtmlEncode(o);
                                     }
 
                                     if (field2.Length > 0)
@@ -910,7 +914,7 @@ namespace SolnoVik
                                         field2 += ", ";
                                     }
                                     field2 += "<a href='" + tileUrl + "?k=" + colName + @":""" +
-                                         o.ToString().Replace(" ", "%20") + @"""'>" + o + "</a>";
+                                         HttpUtility.HtmlEncode(o).Replace(" ", "%20") + @"""'>" + HttpUtility.HtmlEncode(o) + "</a>";
 
                                     j++;
                                     if (j >= maxMultiValues)
@@ -1101,7 +1105,7 @@ namespace SolnoVik
                                     // 20130308 add link to MySite
                                     if (user["PersonalSpace"].Value != null)
                                     {
-                                        field += ("<a href='" + user["PersonalSpace"].Value.ToString() +
+                                        field += ("<a href='" + HttpUtility.HtmlEncode(user["PersonalSpace"].Value.ToString()) +
                                             "'>" + more + "</a>");
                                     }
                                 }
@@ -1139,16 +1143,16 @@ namespace SolnoVik
                                 try
                                 {
                                     Microsoft.Office.Server.UserProfiles.UserProfile up =
-                                        profileManager.GetUserProfile(field);
+                                        profileManager.GetUserProfile(user[p.Name].Value.ToString());
 
                                     if (up["FirstName"].Value != null)
                                     {
-                                        field = up["FirstName"].ToString() + "&nbsp;";
+                                        field = HttpUtility.HtmlEncode(up["FirstName"].ToString()) + "&nbsp;";
                                     }
 
                                     if (up["LastName"].Value != null)
                                     {
-                                        field += up["LastName"].ToString();
+                                        field += HttpUtility.HtmlEncode(up["LastName"].ToString());
                                     }
                                 }
                                 catch (Exception e1)
@@ -1260,7 +1264,7 @@ namespace SolnoVik
                     else
                     {
                         presence = "<span><img border=0 height=\"12\" src=\"/_layouts/images/imnhdr.gif\" " +
-                            "onload=\"IMNRC('" + email + "')\" ShowOfflinePawn=\"1\" alt=\"presence info\" " +
+                            "onload=\"IMNRC('" + HttpUtility.JavaScriptStringEncode(email) + "')\" ShowOfflinePawn=\"1\" alt=\"presence info\" " +
                             "id=\"AEMWP_pawn_" + email + "\" >&nbsp;</span>";
                     }
 
@@ -1386,7 +1390,7 @@ namespace SolnoVik
                                 {
                                     if (user[subtype].Value != null)
                                     {
-                                        field3 = user[subtype].Value.ToString();
+                                        field3 = HttpUtility.HtmlEncode(user[subtype].Value.ToString());
 
                                         if (trace)
                                         {

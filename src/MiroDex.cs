@@ -343,7 +343,7 @@ namespace SolnoVik
 
             UserSpotlightInstanceCounter++;
             bool trace = false;
-            if (System.Web.HttpContext.Current.Request.QueryString["aetrace"] != null)
+            if (System.Web.HttpContext.Current.Request.QueryString["aetrace"] != null && SPContext.Current.Web.UserIsSiteAdmin)
             {
                 trace = true;
             }
@@ -653,7 +653,7 @@ namespace SolnoVik
                 if (System.Web.HttpContext.Current.Request.QueryString["template"] != null)
                 {
                     body = "{PictureURL}<p style='font-size:16px;margin-bottom:3px'>{Firstname} {LastName}</p>";
-                    body += System.Web.HttpContext.Current.Request.QueryString["template"];
+                    body += HttpUtility.HtmlEncode(System.Web.HttpContext.Current.Request.QueryString["template"]);
                 }
                 if (System.Web.HttpContext.Current.Request.QueryString["period"] != null)
                 {

@@ -79,6 +79,12 @@ namespace Microsoft.SharePoint
             }
         }
 
+        /** whether the signed-in user is a site collection administrator (farm.xml: siteadmin="true") */
+        public bool UserIsSiteAdmin
+        {
+            get { return CurrentUser != null && CurrentUser.SiteAdmin; }
+        }
+
         /** users and domain groups */
         public List<SPUser> AllUsers
         {
@@ -113,7 +119,10 @@ namespace Microsoft.SharePoint
             Name = (string)e.Attribute("name");
             Email = (string)e.Attribute("email");
             IsDomainGroup = e.Name == "domaingroup";
+            SiteAdmin = (bool?)e.Attribute("siteadmin") ?? false;
         }
+
+        internal bool SiteAdmin { get; }
 
         public string LoginName { get; }
         public string Name { get; }

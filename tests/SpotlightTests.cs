@@ -212,7 +212,8 @@ namespace SolnoVik.Tests
                     "[WorkPhone=Phone: ]{WorkPhone}|[Manager=Boss: ]{Manager}|{AboutMe:5}|{SPS-Skills}|{email}{phone}|{timeofday}|{uid}'",
                 "SpecificUser='contoso\\alice' Layout='Wrap' BGColor='/bg.png' Options='userphoto=0|photopath=https://photos.test|" +
                     "multiformat=color:red' Template='{PictureURL}{SPS-Skills}|{AboutMe}[3;read on]'",
-                "SpecificUser='contoso\\bob' Layout='Bottom' BGColor='#123456' Template='[Manager=Boss: ]{Manager}|{PictureURL}'"));
+                "SpecificUser='contoso\\bob' Layout='Bottom' BGColor='#123456' Template='[Manager=Boss: ]{Manager}|{PictureURL}'",
+                "SpecificUser='contoso\\carol' Template='{Department}|{AboutMe}|{SPS-Skills?}'"));
 
             string right = Site.Part(html, "Template1");
             Assert.Contains("src='http://portal.test/_layouts/15/userphoto.aspx?accountname=contoso\\alice&size=L' style='width:56px'", right);
@@ -233,6 +234,10 @@ namespace SolnoVik.Tests
             Assert.Contains("background-color:#123456'><tr><td valign=top class=AESpotlightPicture><img class=AESpotlightPhoto " +
                 "border=0 src='/_layouts/15/images/person.gif' style='width:56px'></td></tr><tr><td valign=top " +
                 "class=AESpotlightBody>Boss: Alice&nbsp;Adams|</td>", bottom);
+
+            // profile values are text: About Me without its markup
+            Assert.Contains(">R&amp;D|Draws maps &amp; charts.|<a href='/SearchCenter/Pages/PeopleResults.aspx?k=Skills:\"Q&amp;A\"'>Q&amp;A</a></td>",
+                Site.Part(html, "Template4"));
         }
 
         [Fact]
@@ -249,10 +254,10 @@ namespace SolnoVik.Tests
         public void TilesAndSpfxFramesRender()
         {
             string page = Shared.Page("Tile", "SpecificUser='contoso\\alice;contoso\\bob' Template='unused'");
-            string html = Card(page, "Tile1", "wp=1&bgc=navy&template=[{Title}]&period=day&ifr=7");
+            string html = Card(page, "Tile1", "wp=1&bgc=navy&template=[{Title}] R%26D&period=day&ifr=7");
 
             Assert.Contains("style='border-collapse:separate;width:100%;background-color:navy'", html);
-            Assert.Contains(DaysSince(1800, 1, 1) % 2 == 0 ? "Alice Adams</p>[Head of Engineering]" : "Bob Brown</p>[Account Manager]", html);
+            Assert.Contains(DaysSince(1800, 1, 1) % 2 == 0 ? "Alice Adams</p>[Head of Engineering] R&amp;D" : "Bob Brown</p>[Account Manager] R&amp;D", html);
             Assert.Contains("getElementById('AEIF_7').height=document.getElementById('Tile1').scrollHeight", html);
             Assert.Contains("Evaluation Version", html);
         }
@@ -280,6 +285,10 @@ namespace SolnoVik.Tests
             Assert.Equal("", Site.Part(html, "Trace3"));
             Assert.Contains("<li>SP Version=16", Card(page, "Trace1", "aetrace=1"));
             Assert.Equal("", Card(page, "Trace1", "AEdisabled=1"));
+
+            // the query's trace is for site collection administrators only
+            Site viewer = new Site(farm => farm.Replace(" siteadmin=\"true\"", ""));
+            Assert.DoesNotContain("<li>SP Version=16", viewer.Render(viewer.Page("Trace", Bob), "aetrace=1"));
         }
 
         [Fact]
