@@ -1021,7 +1021,10 @@ namespace SolnoVik
 
                                 // 20130717 truncate to X words?
                                 int words = 10;
-                                int.TryParse(n, out words);
+                                if (!int.TryParse(n, out words))
+                                {
+                                    words = 10;
+                                }
 
                                 field = Regex.Replace(field, "<[^>]*>", String.Empty);
 
@@ -1069,8 +1072,13 @@ namespace SolnoVik
                                 if (q1 > 0)
                                 {
                                     // word count and link text
-                                    int.TryParse(n.Substring(0, q1), out words);
                                     more = n.Substring(q1 + 1);
+                                    n = n.Substring(0, q1);
+                                }
+
+                                if (!int.TryParse(n, out words))
+                                {
+                                    words = 10;
                                 }
 
                                 if (trace)
@@ -1343,7 +1351,7 @@ namespace SolnoVik
                     if (body.Contains("{birthday}"))
                     {
                         String birthday = "";
-                        if (now.Day == birthDt.Day && now.Month == birthDt.Month)
+                        if (birthDt != DateTime.MaxValue && now.Day == birthDt.Day && now.Month == birthDt.Month)
                         {
                             birthday = birthdayMessage;
                         }
@@ -1372,7 +1380,7 @@ namespace SolnoVik
                             p1 = body.IndexOf("{");
                             if (p1 >= 0)
                             {
-                                int p2 = body.IndexOf("}");
+                                int p2 = body.IndexOf("}", p1);
                                 if (p2 <= 0)
                                 {
                                     break;

@@ -290,7 +290,7 @@ namespace SolnoVik
             int p = _Options.IndexOf("wpclass=");
             if (p >= 0)
             {
-                this.CssClass = this._Options.Substring(p + 8);
+                this.CssClass = this._Options.Substring(p + 8).Split('|')[0];
             }
             else
             {
@@ -935,12 +935,13 @@ namespace SolnoVik
                                     }
 
                                     oGroupPrincipal.Dispose();
-                                    ctx.Dispose();
                                 }
                                 else if (trace)
                                 {
                                     dmp += "<br>Group is empty";
                                 }
+
+                                ctx.Dispose();
                             }
                         }
                         catch (Exception e1)
