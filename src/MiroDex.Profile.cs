@@ -36,7 +36,7 @@ namespace SolnoVik
             int nbrYears = 0;
 
             int userCount = 0;
-            bool hardProcessExit = true;
+            bool proceed = true;
             bool displayEditButton = false;
 
             // 20130518 support connections to multiple Field providers
@@ -99,7 +99,7 @@ namespace SolnoVik
                 {
                     writer.Write("No user defined!");
 
-                    hardProcessExit = false;
+                    proceed = false;
                 }
                 else if (!String.IsNullOrEmpty(editButton))
                 {
@@ -112,7 +112,7 @@ namespace SolnoVik
             }
 
             // 20121021 move capturing profiles to additional section
-            if (hardProcessExit)
+            if (proceed)
             {
                 if (userCount == 1)
                 {
@@ -302,7 +302,7 @@ namespace SolnoVik
                 else
                 {
                     // cache check
-                    ArrayList GetUserProfile = null;
+                    ArrayList accountNames = null;
 
                     UserProfileManager allProfiles = null;
 
@@ -317,7 +317,7 @@ namespace SolnoVik
                             string[] excludedAcounts = this._ExcludedUsers.ToLower().Split(';');
 
                             allProfiles = new UserProfileManager(context);
-                            GetUserProfile = new ArrayList((int)allProfiles.Count);
+                            accountNames = new ArrayList((int)allProfiles.Count);
 
                             bool excluded = false;
 
@@ -386,13 +386,13 @@ namespace SolnoVik
                                     {
                                         if (stringMatch)
                                         {
-                                            GetUserProfile.Add(f);
+                                            accountNames.Add(f);
                                         }
                                     }
                                 }
                             }
 
-                            if (GetUserProfile.Count == 0)
+                            if (accountNames.Count == 0)
                             {
                                 throw new System.Exception("No active User Profiles found");
                             }
@@ -410,12 +410,12 @@ namespace SolnoVik
 
                                 // shuffle entries
                                 Random r = new Random();
-                                for (int g = GetUserProfile.Count - 1; g > 0; g--)
+                                for (int g = accountNames.Count - 1; g > 0; g--)
                                 {
                                     int n = r.Next(g);
-                                    object temp = GetUserProfile[g];
-                                    GetUserProfile[g] = GetUserProfile[n];
-                                    GetUserProfile[n] = temp;
+                                    object temp = accountNames[g];
+                                    accountNames[g] = accountNames[n];
+                                    accountNames[n] = temp;
                                 }
                             }
 
@@ -425,7 +425,7 @@ namespace SolnoVik
                             {
                                 saveContext.Cache.Insert(
                                     cacheName,
-                                    GetUserProfile,
+                                    accountNames,
                                     null,
                                     DateTime.Now.AddMinutes(this._CacheDuration),
                                     TimeSpan.Zero);
@@ -444,11 +444,11 @@ namespace SolnoVik
                                 dmp += "<li>fetching UP from cache  using " + cacheName;
                             }
 
-                            GetUserProfile = (ArrayList)saveContext.Cache[cacheName];
+                            accountNames = (ArrayList)saveContext.Cache[cacheName];
 
                             if (trace)
                             {
-                                dmp += "<li>UP fetched from cache:" + GetUserProfile.Count;
+                                dmp += "<li>UP fetched from cache:" + accountNames.Count;
                             }
                         }
 
@@ -470,27 +470,27 @@ namespace SolnoVik
                                 increment = int.Parse(skip);
                             }
 
-                            userNbr = ((int)tsDiff.TotalDays + UserSpotlightInstanceCounter * increment) % GetUserProfile.Count;
+                            userNbr = ((int)tsDiff.TotalDays + UserSpotlightInstanceCounter * increment) % accountNames.Count;
 
                             if (trace)
                             {
                                 this.dmp += "<li>selecting:" + userNbr + "/" + tsDiff.TotalDays + "/" +
-                                    UserSpotlightInstanceCounter + "/" + increment + "/" + GetUserProfile.Count;
+                                    UserSpotlightInstanceCounter + "/" + increment + "/" + accountNames.Count;
                             }
                         }
                         else if (period == MiroDex.Periods.always)
                         {
-                            userNbr = rand.Next(GetUserProfile.Count);
+                            userNbr = rand.Next(accountNames.Count);
                         }
                         else if (period == MiroDex.Periods.every_Day)
                         {
                             DateTime startOfTime = new DateTime(1800, 1, 1);
                             TimeSpan tsDiff = DateTime.Today.Subtract(startOfTime);
-                            userNbr = (int)tsDiff.TotalDays % GetUserProfile.Count;
+                            userNbr = (int)tsDiff.TotalDays % accountNames.Count;
 
                             if (trace)
                             {
-                                this.dmp += "<li>selecting:" + userNbr + "/" + tsDiff.TotalDays + "/" + GetUserProfile.Count;
+                                this.dmp += "<li>selecting:" + userNbr + "/" + tsDiff.TotalDays + "/" + accountNames.Count;
                             }
 
                             // 20130719 - test switch
@@ -504,7 +504,7 @@ namespace SolnoVik
                             DateTime startOfTime = new DateTime(1800, 1, 5);
                             TimeSpan tsDiff = DateTime.Today.Subtract(startOfTime);
                             int weeks = (int)tsDiff.TotalDays / 7;
-                            userNbr = weeks % GetUserProfile.Count;
+                            userNbr = weeks % accountNames.Count;
                         }
                     }
                     catch (Exception)
@@ -534,13 +534,13 @@ namespace SolnoVik
                     {
                         if (trace)
                         {
-                            this.dmp += ("<li>checking user " + userNbr + "=" + GetUserProfile[userNbr].ToString());
+                            this.dmp += ("<li>checking user " + userNbr + "=" + accountNames[userNbr].ToString());
                         }
 
                         skipUser = false;
                         nbrSkipUsers++;
 
-                        user = profileManager.GetUserProfile(GetUserProfile[userNbr].ToString());
+                        user = profileManager.GetUserProfile(accountNames[userNbr].ToString());
                         if (trace)
                         {
                             this.dmp += "..";
@@ -781,7 +781,7 @@ namespace SolnoVik
 
                                     userNbr++;
 
-                                    if (userNbr >= GetUserProfile.Count)
+                                    if (userNbr >= accountNames.Count)
                                     {
                                         userNbr = 0;
                                     }
@@ -790,7 +790,7 @@ namespace SolnoVik
                                 }
                             }
                         }
-                    } while (skipUser && nbrSkipUsers <= GetUserProfile.Count);
+                    } while (skipUser && nbrSkipUsers <= accountNames.Count);
 
                     if (skipUser)
                     {
@@ -814,10 +814,10 @@ namespace SolnoVik
                     string phone = "";
 
                     // 20130904 - version alt. MySite Url
-                    string tileUrl = System.Configuration.ConfigurationSettings.AppSettings["AE_SearchCenterURL"];
-                    if (String.IsNullOrEmpty(tileUrl))
+                    string searchCenterUrl = System.Configuration.ConfigurationSettings.AppSettings["AE_SearchCenterURL"];
+                    if (String.IsNullOrEmpty(searchCenterUrl))
                     {
-                        tileUrl = "/SearchCenter/Pages/PeopleResults.aspx";
+                        searchCenterUrl = "/SearchCenter/Pages/PeopleResults.aspx";
                     }
 
                     string PersonalSpace = "";
@@ -837,7 +837,7 @@ namespace SolnoVik
                     foreach (Microsoft.Office.Server.UserProfiles.Property p in profileManager.Properties)
                     {
                         string field = "";
-                        string field2 = "";
+                        string fieldLink = "";
                         string photoStyle = "";
 
                         if (!String.IsNullOrEmpty(this._ImageSize))
@@ -887,7 +887,7 @@ namespace SolnoVik
                                 }
 
                                 field = "";
-                                field2 = "";
+                                fieldLink = "";
 
                                 int j = 0;
                                 foreach (object o in vc)
@@ -908,12 +908,12 @@ namespace SolnoVik
                                         field += HttpUtility.HtmlEncode(o);
                                     }
 
-                                    if (field2.Length > 0)
+                                    if (fieldLink.Length > 0)
                                     {
                                         // 20160429 swithc to comma
-                                        field2 += ", ";
+                                        fieldLink += ", ";
                                     }
-                                    field2 += "<a href='" + tileUrl + "?k=" + colName + @":""" +
+                                    fieldLink += "<a href='" + searchCenterUrl + "?k=" + colName + @":""" +
                                          HttpUtility.HtmlEncode(o).Replace(" ", "%20") + @"""'>" + HttpUtility.HtmlEncode(o) + "</a>";
 
                                     j++;
@@ -926,7 +926,7 @@ namespace SolnoVik
                             else
                             {
                                 // 20170918 single value
-                                field2 = "<a href='" + tileUrl + "?k=" + colName + @":""" +
+                                fieldLink = "<a href='" + searchCenterUrl + "?k=" + colName + @":""" +
                                     field.Replace(" ", "%20") + @"""'>" + field + "</a>";
                             }
 
@@ -1254,7 +1254,7 @@ namespace SolnoVik
                         body = body.Replace("{" + p.Name + "}", field);
 
                         // 20130923 - replace aggregate fields "{Account?}"
-                        body = body.Replace("{" + p.Name + "?}", field2);
+                        body = body.Replace("{" + p.Name + "?}", fieldLink);
                     }
 
                     // 20170918 expand HTML in presence: 'spimn'
@@ -1289,37 +1289,37 @@ namespace SolnoVik
 
                     if (body.Contains("{email}"))
                     {
-                        String full1 = "";
+                        String iconUrl = "";
 
                         if (SPVersion >= 15)
                         {
-                            full1 = "/_layouts/15/images/SolnoVik/email.png";
+                            iconUrl = "/_layouts/15/images/SolnoVik/email.png";
                         }
                         else
                         {
-                            full1 = "/_layouts/14/images/SolnoVik/email.png";
+                            iconUrl = "/_layouts/14/images/SolnoVik/email.png";
                         }
 
                         body = body.Replace("{email}", "<a href='mailto:" + email + "'" +
                             " title='send mail..'>" +
-                            "<img style='vertical-align:bottom' src='" + full1 + "' border=0></a>");
+                            "<img style='vertical-align:bottom' src='" + iconUrl + "' border=0></a>");
                     }
 
                     if (body.Contains("{phone}"))
                     {
-                        String full1 = "";
+                        String iconUrl = "";
 
                         if (SPVersion >= 15)
                         {
-                            full1 = "/_layouts/15/images/SolnoVik/phone.png";
+                            iconUrl = "/_layouts/15/images/SolnoVik/phone.png";
                         }
                         else
                         {
-                            full1 = "/_layouts/14/images/SolnoVik/phone.png";
+                            iconUrl = "/_layouts/14/images/SolnoVik/phone.png";
                         }
                         body = body.Replace("{phone}", "<a href='tel:" + phone + "'" +
                             " title='call..'>" +
-                            "<img style='vertical-align:bottom' src='" + full1 + "' border=0></a>");
+                            "<img style='vertical-align:bottom' src='" + iconUrl + "' border=0></a>");
                     }
 
                     // 20130327: support for additional user replacement replacement "{uid}" = current user
@@ -1386,7 +1386,7 @@ namespace SolnoVik
                                     break;
                                 }
 
-                                string field3 = "";
+                                string subtypeValue = "";
                                 string subtype = body.Substring(p1 + 1, p2 - p1 - 1);
 
                                 if (trace)
@@ -1398,11 +1398,11 @@ namespace SolnoVik
                                 {
                                     if (user[subtype].Value != null)
                                     {
-                                        field3 = HttpUtility.HtmlEncode(user[subtype].Value.ToString());
+                                        subtypeValue = HttpUtility.HtmlEncode(user[subtype].Value.ToString());
 
                                         if (trace)
                                         {
-                                            this.dmp += "=" + field3;
+                                            this.dmp += "=" + subtypeValue;
                                         }
                                     }
                                 }
@@ -1414,7 +1414,7 @@ namespace SolnoVik
                                     }
                                 }
 
-                                body = body.Replace("{" + subtype + "}", field3);
+                                body = body.Replace("{" + subtype + "}", subtypeValue);
                             }
                         } while (p1 >= 0);
                     }
@@ -1440,12 +1440,12 @@ namespace SolnoVik
                         photo = "<a href='" + PersonalSpace + "'>" + photo + "</a>";
                     }
 
-                    String HTMLInsert1 = "<table class=AESpotlightContainer style='border-collapse:separate;";
+                    String tableStart = "<table class=AESpotlightContainer style='border-collapse:separate;";
 
                     // full width inside the SPFx frame
                     if (this.isSPFx)
                     {
-                        HTMLInsert1 += "width:100%;";
+                        tableStart += "width:100%;";
                     }
 
                     if (!String.IsNullOrEmpty(bgColor))
@@ -1459,36 +1459,36 @@ namespace SolnoVik
                             // image types: .bmp, .gif, .jpg, .png, .jpeg
                             if (".bmp.gif.jpg.png.jpeg".IndexOf(ext) >= 0)
                             {
-                                HTMLInsert1 += ("background-image:url(\"" + HttpUtility.HtmlAttributeEncode(bgColor) + "\");background-size:cover");
+                                tableStart += ("background-image:url(\"" + HttpUtility.HtmlAttributeEncode(bgColor) + "\");background-size:cover");
                             }
                         }
                         else
                         {
-                            HTMLInsert1 += ("background-color:" + HttpUtility.HtmlAttributeEncode(bgColor));
+                            tableStart += ("background-color:" + HttpUtility.HtmlAttributeEncode(bgColor));
                         }
                     }
 
-                    String HTMLInsert2 = "<td valign=top class=AESpotlightPicture>" + photo;
-                    lit += HTMLInsert1 + "'><tr>";
+                    String pictureCell = "<td valign=top class=AESpotlightPicture>" + photo;
+                    lit += tableStart + "'><tr>";
 
-                    String _Layout = "";
+                    String bodyStyle = "";
                     // insert HTML tags
                     switch (this._Layout)
                     {
                         case Layouts.Bottom:
-                            lit += HTMLInsert2 + "</td></tr>";
-                            lit += "<tr><td valign=top class=AESpotlightBody" + _Layout + ">" + body + "</td>";
+                            lit += pictureCell + "</td></tr>";
+                            lit += "<tr><td valign=top class=AESpotlightBody" + bodyStyle + ">" + body + "</td>";
                             cssStyle += (" .AESpotlightPicture {width:10%}");
                             break;
                         case Layouts.Right:
-                            lit += HTMLInsert2 + "</td>";
-                            _Layout = "padding-left:10px;";
-                            lit += "<td valign=top class=AESpotlightBody style='" + _Layout + "'>" + body + "</td>";
+                            lit += pictureCell + "</td>";
+                            bodyStyle = "padding-left:10px;";
+                            lit += "<td valign=top class=AESpotlightBody style='" + bodyStyle + "'>" + body + "</td>";
                             cssStyle += (" .AESpotlightPicture {width:10%}");
                             break;
                         // 20170918 wrap image into paragraph
                         case Layouts.Wrap:
-                            lit += HTMLInsert2 + body + "</td>";
+                            lit += pictureCell + body + "</td>";
                             break;
                     }
 

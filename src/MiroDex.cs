@@ -954,14 +954,14 @@ namespace SolnoVik
                 else
                 {
                     // 20130912 enable calling this code with elevated privileges
-                    bool elevated1 = false;
+                    bool elevated = false;
                     if (groupFilter.EndsWith("/elevated"))
                     {
-                        elevated1 = true;
+                        elevated = true;
                         groupFilter = groupFilter.Replace("/elevated", "");
                     }
 
-                    if (elevated1)
+                    if (elevated)
                     {
                         SPSecurity.RunWithElevatedPrivileges(delegate()
                         {
@@ -1086,10 +1086,10 @@ namespace SolnoVik
             String specificUser = _SpecificUser;
 
             // 20130908 override specifics via query table
-            string sU = System.Web.HttpContext.Current.Request.QueryString["user"];
-            if (!String.IsNullOrEmpty(sU))
+            string queryUser = System.Web.HttpContext.Current.Request.QueryString["user"];
+            if (!String.IsNullOrEmpty(queryUser))
             {
-                specificUser = sU;
+                specificUser = queryUser;
             }
             if (specificUser == "current")
             {
