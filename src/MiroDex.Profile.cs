@@ -25,8 +25,7 @@ namespace SolnoVik
 
             Random rand;
             // 20130624: add instance-dependent random number generation
-            DateTime start = DateTime.Now;
-            rand = new Random(start.Millisecond);
+            rand = new Random(DateTime.Now.Millisecond);
 
             int userNbr = 0;
 
@@ -79,7 +78,7 @@ namespace SolnoVik
                 if (specificUser.Contains("{uid}"))
                 {
                     // get current user - remove claims prefix
-                    String currentAccount = saveContext.User.Identity.Name.ToString();
+                    String currentAccount = saveContext.User.Identity.Name;
 
                     if (currentAccount.Contains("|"))
                     {
@@ -534,7 +533,7 @@ namespace SolnoVik
                     {
                         if (trace)
                         {
-                            this.dmp += ("<li>checking user " + userNbr + "=" + accountNames[userNbr].ToString());
+                            this.dmp += ("<li>checking user " + userNbr + "=" + accountNames[userNbr]);
                         }
 
                         skipUser = false;
