@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SolnoVik.Tests
 {
-    /** each job through the web part as the stand-in page joins it (see ../shared/DESIGN.md, Jobs) */
+    /** each use of the web part, rendered as the stand-in page joins it */
     public class SpotlightTests
     {
         private static readonly Site Shared = new Site();
