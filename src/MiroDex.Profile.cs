@@ -1025,8 +1025,6 @@ namespace SolnoVik
                                     words = 10;
                                 }
 
-                                field = Regex.Replace(field, "<[^>]*>", String.Empty);
-
                                 // 20130308 - lame truncation code
                                 String[] fields = field.Split(' ');
                                 if (fields.Length > words)
@@ -1084,9 +1082,6 @@ namespace SolnoVik
                                 {
                                     dmp += "|" + words + "|" + more;
                                 }
-
-                                // 20130313 - lame degex code
-                                field = Regex.Replace(field, "<[^>]*>", String.Empty);
 
                                 // 20130308 - lame truncation code
                                 String[] fields = field.Split(' ');
